@@ -210,7 +210,7 @@ namespace CaptureOneSuite
             // The config is looked up beside the plugin assembly, not in the working directory.
             String configPath = Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "CaptureOneconfig.json");
             String configJsonStr = File.ReadAllText(configPath);
-            var config = JsonSerializer.Deserialize<CaptureOneConfig>(configJsonStr, null);
+            var config = JsonSerializer.Deserialize<CaptureOneConfig>(configJsonStr);
 
             var actions = new List<PluginAction>();
 
