@@ -14,6 +14,10 @@ namespace CaptureOneSuite
         public String plugin_id { get; set; }
         public IList<String> products { get; set; }
     }
+    /// <summary>
+    /// Mirrors the layout of CaptureOneconfig.json; property names match the JSON keys exactly
+    /// because the serializer is used without naming options.
+    /// </summary>
     public class CaptureOneConfig
     {
         public String product { get; set; }

@@ -211,10 +211,9 @@ namespace CaptureOneSuite
 
             // determine product
             mProduct = lConfig.product;
-            // The deployment check below only ever sets mDebug to true, so once set it stays true
-            // for later calls.
             if (mProduct == kONProductKey) mProduct = kONProductPerfectPhotoSuite;
 
+            mDebug = false;
             if (lConfig.deployment != null)
             {
                 if ( lConfig.deployment == "debug")
@@ -268,7 +267,7 @@ namespace CaptureOneSuite
             List<FileHandlingPluginTask> lResult = new List<FileHandlingPluginTask>();
 
             // All selected files go into one task, so the proxy sees the whole batch at once.
-            FileHandlingPluginTask lTask = new FileHandlingPluginTask(new Guid(), argPluginAction, argFiles);
+            FileHandlingPluginTask lTask = new FileHandlingPluginTask(Guid.NewGuid(), argPluginAction, argFiles);
             lResult.Add( lTask );
 
             return lResult;

@@ -228,6 +228,7 @@ namespace CaptureOneSuite
             }
 
             //Check config for deployment setting
+            mDebug = false;
             if (config.deployment != null && config.deployment == "debug") {
                 mDebug = true;
             }
@@ -274,7 +275,7 @@ namespace CaptureOneSuite
         {
             // All selected files go into one task, so StartEditingTask receives the whole
             // selection in a single call.
-            var task = new FileHandlingPluginTask(new Guid(), argPluginAction, argFiles);
+            var task = new FileHandlingPluginTask(Guid.NewGuid(), argPluginAction, argFiles);
             var tasks = new List<FileHandlingPluginTask>();
             tasks.Add(task);
 
