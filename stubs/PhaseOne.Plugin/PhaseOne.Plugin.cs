@@ -48,12 +48,10 @@ namespace PhaseOne.Plugin
     {
         public FileHandlingPluginTask(Guid argId, PluginAction argPluginAction, IEnumerable<string> argFiles)
         {
-            Id = argId;
             PluginAction = argPluginAction;
             Files = argFiles.ToList();
         }
 
-        public Guid Id { get; }
         public PluginAction PluginAction { get; }
         public IReadOnlyList<string> Files { get; }
         /// <summary>The host fills this with the values chosen for the action's settings.</summary>

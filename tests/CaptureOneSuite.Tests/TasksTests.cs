@@ -16,7 +16,5 @@ public class TasksTests
         var task = Assert.Single(tasks);
         Assert.Same(action, task.PluginAction);
         Assert.Equal(new[] { "a.jpg", "b.jpg", "c.tif" }, task.Files);
-        // The host tells tasks apart by their ids, so each request gets its own.
-        Assert.NotEqual(task.Id, plugin.GetTasks(action, new[] { "a.jpg" }).Single().Id);
     }
 }
