@@ -367,7 +367,7 @@ namespace CaptureOneSuite
                     {
                         ListOption lPauseOnFirst = new ListOption(ONBatchAction.PauseOnFirstPhoto.ToString(), "Pause On First Photo");
                         ListOption lPauseOnAll = new ListOption(ONBatchAction.PauseOnAllPhotos.ToString(), "Pause on All Photos");
-                        ListOption lUseDefault = new ListOption(ONBatchAction.UseAIAutoForAllFoundFaces.ToString(), "Use AI Auto on All Found Faces");
+                        ListOption lUseAIAutoForAllFoundFaces = new ListOption(ONBatchAction.UseAIAutoForAllFoundFaces.ToString(), "Use AI Auto on All Found Faces");
 
                         List<ListOption> lOptions = new List<ListOption>();
 
@@ -375,7 +375,7 @@ namespace CaptureOneSuite
                         // default, while other plugins default to pausing on the first photo.
                         if (isPortrait(argAction.Identifier))
                         {
-                            lOptions.Add(lUseDefault);
+                            lOptions.Add(lUseAIAutoForAllFoundFaces);
                         }
 
                         lOptions.Add(lPauseOnFirst);
@@ -385,7 +385,7 @@ namespace CaptureOneSuite
 
                         if (isPortrait(argAction.Identifier))
                         {
-                            batchSetting.Value = lUseDefault;
+                            batchSetting.Value = lUseAIAutoForAllFoundFaces;
                         }
                         else
                         {

@@ -257,18 +257,18 @@ namespace CaptureOneSuite
         /// </summary>
         private string CFStringToString(IntPtr inCFString)
         {
-            string inBufStr = "";
+            string text = "";
 
             // First get the length of the string (in unicode characters)
             Int64 length = CFStringGetLength(inCFString);
 
             // Recover string text
-            Char[] cfString = new Char[length];
-            if (ONProxyCommunicatorGetCharacters(inCFString, cfString, length) == 0)
+            Char[] characters = new Char[length];
+            if (ONProxyCommunicatorGetCharacters(inCFString, characters, length) == 0)
             {
-                inBufStr = new string(cfString, 0, (int)length);
+                text = new string(characters, 0, (int)length);
             }
-            return inBufStr;
+            return text;
         }
 
         public IEnumerable<FileHandlingPluginTask> GetTasks(PluginAction argPluginAction, IEnumerable<string> argFiles)
@@ -360,50 +360,50 @@ namespace CaptureOneSuite
         /// </summary>
         public IEnumerable<ElementsGroup> GetSettings(PluginAction argAction, IDictionary<string, object> argCurrentValues)
         {
-            List<ElementsGroup> group = null;
+            List<ElementsGroup> groups = null;
 
             if ( isHDR(argAction.Identifier) == false && isPerfectLayers(argAction.Identifier) == false && mTotalFileCount > 1
                     && (isHDR(argAction.Identifier) == false && isPerfectLayers(argAction.Identifier) == false))
             {
-                var option1 = new ListOption(ONBatchAction.PauseOnFirstPhoto.ToString(), "Pause On First Photo");
-                var option2 = new ListOption(ONBatchAction.PauseOnAllPhotos.ToString(), "Pause on All Photos");
-                var option3 = new ListOption(ONBatchAction.UseAIAutoForAllFoundFaces.ToString(), "Use AI Auto on All Found Faces");
+                var pauseOnFirstPhoto = new ListOption(ONBatchAction.PauseOnFirstPhoto.ToString(), "Pause On First Photo");
+                var pauseOnAllPhotos = new ListOption(ONBatchAction.PauseOnAllPhotos.ToString(), "Pause on All Photos");
+                var useAIAutoForAllFoundFaces = new ListOption(ONBatchAction.UseAIAutoForAllFoundFaces.ToString(), "Use AI Auto on All Found Faces");
 
 
                 var options = new List<ListOption>();
                 // Portrait lists the AI option first and makes it the default, while other tools
                 // default to pausing on the first photo.
                 if (isPortrait(argAction.Identifier)) {
-                    options.Add(option3);
+                    options.Add(useAIAutoForAllFoundFaces);
                 }
 
-                options.Add(option1);
-                options.Add(option2);
+                options.Add(pauseOnFirstPhoto);
+                options.Add(pauseOnAllPhotos);
 
                 // Keyed by kSettingBatchAction so that StartEditingTask finds the choice in the
                 // task settings.
-                var batchAutionList = new ListItem(kSettingBatchAction, "Options", options);
+                var batchActionList = new ListItem(kSettingBatchAction, "Options", options);
 
 
                 if (isPortrait(argAction.Identifier))
                 {
-                    batchAutionList.Value = option3;
+                    batchActionList.Value = useAIAutoForAllFoundFaces;
                 }
                 else
                 {
-                    batchAutionList.Value = option1;
+                    batchActionList.Value = pauseOnFirstPhoto;
                 }
 
                 Element[] elements = new Element[] {
-                    batchAutionList,
+                    batchActionList,
                 };
-                ElementsGroup g = new ElementsGroup("com.ixdazo", "IXDAZO Batch", elements);
+                ElementsGroup batchGroup = new ElementsGroup("com.ixdazo", "IXDAZO Batch", elements);
 
-                group = new List<ElementsGroup>();
-                group.Add(g);
+                groups = new List<ElementsGroup>();
+                groups.Add(batchGroup);
             }
 
-            return group;
+            return groups;
         }
 
 
