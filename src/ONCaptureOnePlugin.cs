@@ -208,7 +208,7 @@ namespace CaptureOneSuite
         public IEnumerable<PluginAction> GetEditingActions(IDictionary<string, int> argInfo)
         {
             // The config is looked up beside the plugin assembly, not in the working directory.
-            String configPath = Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "CaptureOneconfig.json");
+            String configPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "CaptureOneconfig.json");
             String configJsonStr = File.ReadAllText(configPath);
             var config = JsonSerializer.Deserialize<CaptureOneConfig>(configJsonStr);
 
@@ -241,8 +241,7 @@ namespace CaptureOneSuite
                 if (entrypoint.products.Contains(mProduct))
                 {
                     if (shouldAdd(entrypoint.plugin_id, keys, fileCount)){
-                        var plugin_action = new PluginAction(calcMenuName(entrypoint.display_name, mStandalone, mDebug, config.version_year), entrypoint.plugin_id);
-                        actions.Add(plugin_action);
+                        actions.Add(new PluginAction(calcMenuName(entrypoint.display_name, mStandalone, mDebug, config.version_year), entrypoint.plugin_id));
                     }
                 }
             }
@@ -290,10 +289,8 @@ namespace CaptureOneSuite
         {
             PluginActionImageResult result = new PluginActionImageResult(new string[] { });
 
-            IntPtr cfTaskFileList = IntPtr.Zero;
-
             // Make a file list
-            cfTaskFileList = ONProxyCommunicatorCreateFileList();
+            IntPtr cfTaskFileList = ONProxyCommunicatorCreateFileList();
 
             var pluginId = argPluginTask.PluginAction.Identifier;
 
@@ -302,18 +299,17 @@ namespace CaptureOneSuite
                 ONProxyCommunicatorAddFileToFileList(cfTaskFileList, file);
             }
 
-            IntPtr cfCommunicator = IntPtr.Zero;
             // The host string is fixed, and pluginId is the action identifier taken from the
             // config entry point.
-            cfCommunicator = ONProxyCommunicatorCreate2(this.mProduct, pluginId, "capture_one");
+            IntPtr cfCommunicator = ONProxyCommunicatorCreate2(this.mProduct, pluginId, "capture_one");
             if (cfCommunicator != IntPtr.Zero) {
                 //Add batch action if there is one.
-                Object batchActionObj = new Object();
+                Object batchActionObj;
 
                 // The setting holds the enum member name written by GetSettings; a value that does
                 // not parse leaves the communicator without a batch action.
                 if (argPluginTask.Settings.TryGetValue(kSettingBatchAction, out batchActionObj)) {
-                    ONBatchAction batchActionValue = ONBatchAction.None;
+                    ONBatchAction batchActionValue;
                     if (Enum.TryParse((string)batchActionObj, out batchActionValue)) {
                         ONProxyCommunicatorSetBatchAction(cfCommunicator, batchActionValue);
                     }
@@ -325,10 +321,8 @@ namespace CaptureOneSuite
                 if (ONProxyCommunicatorConnect(cfCommunicator) == 0) {
                     if (ONProxyCommunicatorProcessImages(cfCommunicator, cfTaskFileList) == 0)
                     {
-                        IntPtr cfResultImages = IntPtr.Zero;
-                        cfResultImages = ONProxyCommunicatorResultImages(cfCommunicator);
+                        IntPtr cfResultImages = ONProxyCommunicatorResultImages(cfCommunicator);
                         if (cfResultImages != IntPtr.Zero) {
-                            // Get the count of the number of images
                             List<string> outFiles = new List<string>();
 
                             // Each element of the result array is read as a native string and
@@ -362,8 +356,7 @@ namespace CaptureOneSuite
         {
             List<ElementsGroup> groups = null;
 
-            if ( isHDR(argAction.Identifier) == false && isPerfectLayers(argAction.Identifier) == false && mTotalFileCount > 1
-                    && (isHDR(argAction.Identifier) == false && isPerfectLayers(argAction.Identifier) == false))
+            if ( isHDR(argAction.Identifier) == false && isPerfectLayers(argAction.Identifier) == false && mTotalFileCount > 1)
             {
                 var pauseOnFirstPhoto = new ListOption(ONBatchAction.PauseOnFirstPhoto.ToString(), "Pause On First Photo");
                 var pauseOnAllPhotos = new ListOption(ONBatchAction.PauseOnAllPhotos.ToString(), "Pause on All Photos");
@@ -417,10 +410,7 @@ namespace CaptureOneSuite
         public ValidationResult ValidateSettings(PluginAction argAction,
                 IDictionary<string, object> argSettings)
         {
-            var result = new ValidationResult();
-
-            return result;
-
+            return new ValidationResult();
         }
 
 
